@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Melbera.Windows.Installer
+{
+    public partial class App : Application
+    {
+    }
+}
