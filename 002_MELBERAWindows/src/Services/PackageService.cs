@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Melbera.Windows.Configuration;
 using Melbera.Windows.Management;
 using Melbera.Windows.Models;
 

@@ -10,9 +10,9 @@ public sealed class MelberaApiClient
     private readonly HttpClient _http;
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
 
-    public MelberaApiClient()
+    public MelberaApiClient(HttpClient? http = null)
     {
-        _http = new HttpClient { BaseAddress = ApiBase, Timeout = TimeSpan.FromSeconds(15) };
+        _http = http ?? new HttpClient { BaseAddress = ApiBase, Timeout = TimeSpan.FromSeconds(15) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MELBERA-Windows/0.1.0");
         _http.DefaultRequestHeaders.Accept.ParseAdd("application/json");
     }

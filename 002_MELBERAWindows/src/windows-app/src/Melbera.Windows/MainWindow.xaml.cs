@@ -109,7 +109,7 @@ public partial class MainWindow : Window
                 _exitRequested = true;
                 Close();
             })),
-            createIcon: !_visualPreviewMode);
+            visible: !_visualPreviewMode);
         Application.Current.SessionEnding += (_, _) =>
         {
             _exitRequested = true;
