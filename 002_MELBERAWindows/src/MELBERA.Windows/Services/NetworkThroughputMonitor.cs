@@ -20,9 +20,7 @@ public sealed class NetworkThroughputMonitor
     public ThroughputSample Sample()
     {
         var tun = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(nic =>
-            nic.OperationalStatus == OperationalStatus.Up
-            && (nic.Name.StartsWith("melbera", StringComparison.OrdinalIgnoreCase)
-                || nic.Description.Contains("MELBERA", StringComparison.OrdinalIgnoreCase)));
+            nic.OperationalStatus == OperationalStatus.Up && WindowsOutboundInterfaceSelector.IsMelberaTun(nic));
         if (tun is null)
         {
             _clock.Reset();

@@ -16,8 +16,7 @@ public static class WindowsOutboundInterfaceSelector
         {
             if (nic.OperationalStatus != OperationalStatus.Up
                 || nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel
-                || nic.Name.StartsWith("melbera", StringComparison.OrdinalIgnoreCase)
-                || nic.Description.Contains("MELBERA", StringComparison.OrdinalIgnoreCase))
+                || IsMelberaTun(nic))
             {
                 continue;
             }
@@ -38,4 +37,9 @@ public static class WindowsOutboundInterfaceSelector
         }
         return null;
     }
+
+    /// <summary>MELBERA's own TUN: named melbera…, described MELBERA (see XrayConfigBuilder).</summary>
+    internal static bool IsMelberaTun(NetworkInterface nic)
+        => nic.Name.StartsWith("melbera", StringComparison.OrdinalIgnoreCase)
+           || nic.Description.Contains("MELBERA", StringComparison.OrdinalIgnoreCase);
 }
