@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Melbera.Windows.Management;
 using Melbera.Windows.Services;
 
@@ -8,25 +9,38 @@ public sealed class StartupServiceTests
     private sealed class Schtasks(StartupTaskCommandResult result) : IStartupTaskCommandRunner
     {
         public List<IReadOnlyList<string>> Calls { get; } = [];
+        public XDocument? Definition { get; private set; }
 
         public Task<StartupTaskCommandResult> RunAsync(IReadOnlyList<string> arguments, CancellationToken ct = default)
         {
             Calls.Add(arguments);
+            if (arguments.Contains("/XML")) Definition = XDocument.Load(arguments[^1]);
             return Task.FromResult(result);
         }
     }
 
     [Fact]
-    public async Task EnablingCreatesALogonTaskWithHighestRightsThatStartsThisExeWithAutostart()
+    public async Task EnablingCreatesALogonTaskWithHighestRightsThatStartsThisExeWithAutostartAlsoOnBattery()
     {
         var schtasks = new Schtasks(new StartupTaskCommandResult(0, "SUCCESS", ""));
 
         await StartupService.SetEnabledAsync(true, schtasks);
 
-        Assert.Equal(
-            ["/Create", "/F", "/TN", StartupService.TaskName, "/SC", "ONLOGON", "/RL", "HIGHEST",
-             "/TR", $"\"{Environment.ProcessPath}\" --autostart"],
-            Assert.Single(schtasks.Calls));
+        var arguments = Assert.Single(schtasks.Calls);
+        Assert.Equal(["/Create", "/F", "/TN", StartupService.TaskName, "/XML"], arguments.Take(5));
+        Assert.False(File.Exists(arguments[5]));
+        Assert.Equal("utf-16", schtasks.Definition!.Declaration?.Encoding, ignoreCase: true);
+        XNamespace task = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+        string Value(string name) => schtasks.Definition.Descendants(task + name).Single().Value;
+        Assert.Equal($@"{Environment.UserDomainName}\{Environment.UserName}", Value("LogonTrigger"));
+        Assert.Equal("HighestAvailable", Value("RunLevel"));
+        Assert.Equal("InteractiveToken", Value("LogonType"));
+        Assert.Equal(Environment.ProcessPath, Value("Command"));
+        Assert.Equal("--autostart", Value("Arguments"));
+        Assert.Equal("false", Value("DisallowStartIfOnBatteries"));
+        Assert.Equal("false", Value("StopIfGoingOnBatteries"));
+        Assert.Equal("PT0S", Value("ExecutionTimeLimit"));
+        Assert.Equal("IgnoreNew", Value("MultipleInstancesPolicy"));
     }
 
     [Fact]
