@@ -22,6 +22,9 @@ public sealed class SubscriptionParserTests
         Assert.Equal(("grpc", "reality", "PUBLICKEY", "ab12", "melbera"),
             (nodes[1].Network, nodes[1].Security, nodes[1].PublicKey, nodes[1].ShortId, nodes[1].ServiceName));
         Assert.Equal(["h2", "http/1.1"], nodes[1].Alpn);
+
+        var wrapped = string.Join("\n", Convert.ToBase64String(Encoding.UTF8.GetBytes(lines)).Chunk(64).Select(chunk => new string(chunk)));
+        Assert.Equal(["fi.edge.example", "nl.edge.example"], SubscriptionParser.Parse(wrapped).Select(node => node.Host));
     }
 
     [Fact]

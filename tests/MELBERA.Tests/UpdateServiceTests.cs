@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Net;
+using System.Security.Cryptography;
 using Melbera.Windows.Models;
 using Melbera.Windows.Services;
 
@@ -79,5 +81,24 @@ public sealed class UpdateServiceTests
 
         Assert.Contains("неподписанного", error.Message);
         Assert.Empty(handler.Requests);
+    }
+
+    [Fact]
+    public async Task PackageCalledSignedIsNotStartedWithoutAVerifiedSignature()
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(archive.CreateEntry("MELBERA Setup.exe").Open()))
+            writer.Write("MZ not signed");
+        var bytes = zip.ToArray();
+        var handler = new RecordingHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) });
+        var manifest = new WindowsUpdateManifest("9.0.0", "windows", "x64", Convert.ToHexString(SHA256.HashData(bytes)),
+            bytes.Length, "https://downloads.example/MELBERA.zip", Signed: true, Channel: "stable");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new UpdateService(new HttpClient(handler)).DownloadAndLaunchAsync(manifest));
+
+        Assert.Contains("подпись установщика", error.Message);
+        Assert.Single(handler.Requests);
     }
 }

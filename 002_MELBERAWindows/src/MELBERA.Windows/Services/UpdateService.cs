@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -128,6 +129,8 @@ public sealed class UpdateService
         var installer = Path.Combine(extractDir, "MELBERA Setup.exe");
         if (!File.Exists(installer))
             throw new InvalidOperationException("В обновлении отсутствует MELBERA Setup.exe.");
+        if (manifest.Signed && !HasTrustedSignature(installer))
+            throw new InvalidOperationException("Цифровая подпись установщика обновления не подтверждена. Установка отменена.");
 
         progress?.Report(100);
         var args = $"--update --wait-pid {Environment.ProcessId}";
@@ -139,7 +142,7 @@ public sealed class UpdateService
             UseShellExecute = true,
             Verb = "runas"
         };
-        var process = System.Diagnostics.Process.Start(startInfo)
+        using var process = System.Diagnostics.Process.Start(startInfo)
                       ?? throw new InvalidOperationException("Не удалось запустить установщик обновления.");
         return $"Обновление MELBERA {manifest.Version} запущено.";
     }
@@ -171,6 +174,67 @@ public sealed class UpdateService
         {
             throw new InvalidOperationException("Update URL must use HTTPS.");
         }
+    }
+
+    /// <summary>Authenticode check of the installer (WinVerifyTrust, WINTRUST_ACTION_GENERIC_VERIFY_V2).</summary>
+    private static bool HasTrustedSignature(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+            return false;
+        var file = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        var filePointer = Marshal.AllocHGlobal(file.Size);
+        try
+        {
+            Marshal.StructureToPtr(file, filePointer, false);
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            var data = new WinTrustData
+            {
+                Size = Marshal.SizeOf<WinTrustData>(),
+                UiChoice = 2, // WTD_UI_NONE
+                UnionChoice = 1, // WTD_CHOICE_FILE
+                File = filePointer,
+                StateAction = 1 // WTD_STATEACTION_VERIFY
+            };
+            var status = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+            data.StateAction = 2; // WTD_STATEACTION_CLOSE
+            WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+            return status == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(filePointer);
+            Marshal.FreeHGlobal(filePointer);
+        }
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr FileHandle;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProvFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
     }
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken ct)

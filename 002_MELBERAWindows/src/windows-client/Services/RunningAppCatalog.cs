@@ -24,6 +24,7 @@ public static class RunningAppCatalog
                     || string.Equals(processName, "xray", StringComparison.OrdinalIgnoreCase)) continue;
 
                 var title = process.MainWindowTitle?.Trim();
+                if (string.IsNullOrWhiteSpace(title) && byName.ContainsKey(processName)) continue;
                 var display = string.IsNullOrWhiteSpace(title) ? processName : $"{title} · {processName}";
                 byName[processName] = new RunningAppItem(processName, display);
             }

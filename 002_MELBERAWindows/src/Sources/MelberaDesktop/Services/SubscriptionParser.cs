@@ -48,7 +48,7 @@ public static class SubscriptionParser
         if (trimmed.StartsWith("[") || trimmed.StartsWith("{")) return trimmed;
         try
         {
-            var padded = trimmed.Replace('-', '+').Replace('_', '/');
+            var padded = string.Concat(trimmed.Where(ch => !char.IsWhiteSpace(ch))).Replace('-', '+').Replace('_', '/');
             padded += new string('=', (4 - padded.Length % 4) % 4);
             var decoded = Encoding.UTF8.GetString(Convert.FromBase64String(padded));
             if (decoded.Contains("vless://", StringComparison.OrdinalIgnoreCase)) return decoded;

@@ -313,14 +313,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        ScheduleTunnelRecovery("Физическая сеть изменилась");
+        Dispatcher.BeginInvoke(new Action(() => ScheduleTunnelRecovery("Физическая сеть изменилась")));
     }
 
     private void SystemEvents_PowerModeChanged(object? sender, PowerModeChangedEventArgs e)
     {
         if (e.Mode == PowerModes.Resume)
         {
-            ScheduleTunnelRecovery("ПК вышел из сна");
+            Dispatcher.BeginInvoke(new Action(() => ScheduleTunnelRecovery("ПК вышел из сна")));
         }
     }
 
@@ -403,6 +403,7 @@ public partial class MainWindow : Window
         var token = _networkRecoveryDelay.Token;
         _ = Dispatcher.InvokeAsync(async () =>
         {
+            var ownsRecovery = false;
             try
             {
                 await Task.Delay(TimeSpan.FromSeconds(3), token);
@@ -410,7 +411,7 @@ public partial class MainWindow : Window
                 {
                     return;
                 }
-                _networkRecoveryBusy = true;
+                _networkRecoveryBusy = ownsRecovery = true;
                 await RunTunnelExclusiveAsync(async () =>
                 {
                     MainStatusText.Text = $"{reason}. Восстанавливаю соединение…";
@@ -437,7 +438,10 @@ public partial class MainWindow : Window
             }
             finally
             {
-                _networkRecoveryBusy = false;
+                if (ownsRecovery)
+                {
+                    _networkRecoveryBusy = false;
+                }
             }
         });
     }
@@ -1473,7 +1477,11 @@ public partial class MainWindow : Window
         }
         _summary = summary;
         _devices = devices;
-        _policy = policy;
+        if (!_xray.IsRunning)
+        {
+            // Новую политику для работающего туннеля применяет RoutingRefreshTimer_Tick с перезапуском.
+            _policy = policy;
+        }
         MaybeShowRenewalReminder(summary);
 
         AccountText.Text = $"{session.Email} · {summary.PlanName ?? "без тарифа"}" +
@@ -1660,8 +1668,8 @@ public partial class MainWindow : Window
                 // ServerDisplayItem только для отображения; выбранный индекс
                 // восстанавливается из ManualNodeIndex/ComboBox (индекс -1 = AUTO).
                 ServerList.ItemsSource = probed;
-                ServerList.SelectedIndex = selectedIndex >= 0 && selectedIndex < probed.Count
-                    ? selectedIndex
+                ServerList.SelectedIndex = _state.ManualNodeIndex >= 0 && _state.ManualNodeIndex < probed.Count
+                    ? _state.ManualNodeIndex
                     : -1;
                 var bestItems = probed.Where(item => item.Reachable)
                     .OrderBy(item => item.LatencyMs ?? long.MaxValue)
