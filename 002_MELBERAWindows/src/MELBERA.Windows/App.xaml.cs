@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Runtime.InteropServices;
+using Melbera.Windows.Services;
 
 namespace Melbera.Windows;
 
@@ -34,10 +35,7 @@ public partial class App : Application
 
             string outputDirectory = e.Args.Length > 1
                 ? e.Args[1]
-                : Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "MELBERA",
-                    "VisualPreview");
+                : Path.Combine(MelberaDataFolder.FullPath, "VisualPreview");
 
             var preview = new MainWindow
             {

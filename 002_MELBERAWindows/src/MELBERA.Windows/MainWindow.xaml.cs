@@ -576,7 +576,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            _connectedExternalIp = ip == "не удалось определить" ? "" : ip;
+            _connectedExternalIp = ip == DiagnosticsService.UnknownIp ? "" : ip;
             ConnectionTimer_Tick(this, EventArgs.Empty);
             if (string.IsNullOrWhiteSpace(_connectedExternalIp)
                 || string.Equals(_connectedExitLocationIp, _connectedExternalIp, StringComparison.Ordinal))
@@ -834,7 +834,7 @@ public partial class MainWindow : Window
             {
                 MainStatusText.Text = availableMessage;
             }
-            _tray.ShowInfo($"Доступно обновление MELBERA {manifest.Version}.");
+            _tray.ShowInfo(availableMessage);
 
             // Пользователь уже видит результат в Настройках. Отдельное окно открываем
             // только на обычном запуске; автозапуск остаётся тихим и скачивает обновление
@@ -1733,7 +1733,7 @@ public partial class MainWindow : Window
             StopTunnelAsync = () => RunTunnelExclusiveAsync(async () =>
             {
                 await EnsureTunnelStoppedAsync();
-                MarkDisconnectedUi("Сессия закончилась. Войдите снова.");
+                MarkDisconnectedUi(SessionExpirationCoordinator.ExpiredMessage);
             }),
             StopBackgroundTimers = StopAuthenticatedTimers,
             ClearCredentialSession = _sessionStore.Clear,

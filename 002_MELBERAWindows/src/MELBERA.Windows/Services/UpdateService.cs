@@ -85,8 +85,7 @@ public sealed class UpdateService
         if (!manifest.Signed && !string.Equals(manifest.Channel, "owner-beta", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Автоматическая установка неподписанного публичного пакета запрещена.");
 
-        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var updatesRoot = Path.Combine(localAppData, "MELBERA", "Updates");
+        var updatesRoot = Path.Combine(MelberaDataFolder.FullPath, "Updates");
         Directory.CreateDirectory(updatesRoot);
         CleanupOldUpdateFolders(updatesRoot, manifest.Version);
         var updateRoot = Path.Combine(updatesRoot, SafeVersionSegment(manifest.Version));
