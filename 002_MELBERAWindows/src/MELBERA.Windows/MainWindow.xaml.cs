@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             _exitRequested = true;
         };
         NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
-        Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
+        SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
         _state = _stateStore.Load();
         LoadSettingsIntoUi();
         _routingRefreshTimer.Tick += RoutingRefreshTimer_Tick;
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             var session = await _api.LoginAsync(EmailBox.Text, PasswordBox.Password);
             _sessionStore.Save(session);
             _session = session;
-            System.Threading.Interlocked.Exchange(ref _sessionExpirationStarted, 0);
+            Interlocked.Exchange(ref _sessionExpirationStarted, 0);
             PasswordBox.Clear();
             ShowApp();
             _ = EnsureClientLocationAsync();
@@ -540,10 +540,10 @@ public partial class MainWindow : Window
         return true;
     }
 
-    private static System.Windows.Media.PointCollection BuildGraphPoints(IEnumerable<double> history, double maximum)
+    private static PointCollection BuildGraphPoints(IEnumerable<double> history, double maximum)
     {
         var values = history.ToArray();
-        var points = new System.Windows.Media.PointCollection();
+        var points = new PointCollection();
         if (values.Length == 0)
         {
             return points;
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
             var x = width * index / divisor;
             var normalized = Math.Clamp(values[index] / maximum, 0, 1);
             var y = bottom - normalized * usableHeight;
-            points.Add(new System.Windows.Point(x, y));
+            points.Add(new Point(x, y));
         }
         return points;
     }
@@ -1199,7 +1199,7 @@ public partial class MainWindow : Window
     private async Task SwitchDeviceAsync(Func<Task<Guid>> selectBindAndPrepareAsync, string successMessage)
     {
         var tunnelWasConnected = false;
-        System.Threading.Interlocked.Increment(ref _deviceSelectionRevision);
+        Interlocked.Increment(ref _deviceSelectionRevision);
         _deviceSwitchBusy = true;
         try
         {
@@ -2002,7 +2002,7 @@ public partial class MainWindow : Window
         _updateCheckTimer.Stop();
         StopAuthenticatedTimers();
         NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
-        Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+        SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
         _xray.UnexpectedExit -= Xray_UnexpectedExit;
         e.Cancel = true;
         try

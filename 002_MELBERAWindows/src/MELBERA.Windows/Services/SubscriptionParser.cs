@@ -76,7 +76,7 @@ public static class SubscriptionParser
         {
             case JsonValueKind.String:
                 var text = element.GetString();
-                if (!string.IsNullOrWhiteSpace(text)) yield return text!;
+                if (!string.IsNullOrWhiteSpace(text)) yield return text;
                 break;
             case JsonValueKind.Array:
                 foreach (var child in element.EnumerateArray())

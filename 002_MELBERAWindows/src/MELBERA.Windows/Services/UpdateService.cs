@@ -132,16 +132,15 @@ public sealed class UpdateService
             throw new InvalidOperationException("Цифровая подпись установщика обновления не подтверждена. Установка отменена.");
 
         progress?.Report(100);
-        var args = $"--update --wait-pid {Environment.ProcessId}";
         var startInfo = new ProcessStartInfo
         {
             FileName = installer,
-            Arguments = args,
+            Arguments = $"--update --wait-pid {Environment.ProcessId}",
             WorkingDirectory = extractDir,
             UseShellExecute = true,
             Verb = "runas"
         };
-        using var process = System.Diagnostics.Process.Start(startInfo)
+        using var process = Process.Start(startInfo)
                       ?? throw new InvalidOperationException("Не удалось запустить установщик обновления.");
         return $"Обновление MELBERA {manifest.Version} запущено.";
     }
