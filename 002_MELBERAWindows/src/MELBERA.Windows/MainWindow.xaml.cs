@@ -1817,16 +1817,16 @@ public partial class MainWindow : Window
 
     private static string FormatRate(double bytesPerSecond)
     {
-        var megabits = Math.Max(0, bytesPerSecond) * 8;
-        if (megabits < 1000)
+        var bitsPerSecond = Math.Max(0, bytesPerSecond) * 8;
+        if (bitsPerSecond < 1000)
         {
-            return $"{megabits:F0} бит/с";
+            return $"{bitsPerSecond:F0} бит/с";
         }
-        if (megabits < 1_000_000)
+        if (bitsPerSecond < 1_000_000)
         {
-            return $"{megabits / 1000:F0} Кбит/с";
+            return $"{bitsPerSecond / 1000:F0} Кбит/с";
         }
-        return $"{megabits / 1_000_000:F1} Мбит/с";
+        return $"{bitsPerSecond / 1_000_000:F1} Мбит/с";
     }
 
     private static string FormatBytes(long bytes)

@@ -169,16 +169,16 @@ public partial class LivingEarthMap : UserControl
 
     private static Point Project(double latitude, double longitude)
     {
-        const double leftPadding = 45;
-        const double rightPadding = 915;
-        const double topPadding = 45;
-        const double bottomPadding = 435;
+        const double minX = 45;
+        const double maxX = 915;
+        const double minY = 45;
+        const double maxY = 435;
 
         var x = 235 + (longitude * 15.0);
         var y = 933 - (latitude * 13.16);
         return new Point(
-            Math.Clamp(x, leftPadding, rightPadding),
-            Math.Clamp(y, topPadding, bottomPadding));
+            Math.Clamp(x, minX, maxX),
+            Math.Clamp(y, minY, maxY));
     }
 
     private static (double Latitude, double Longitude) ResolveServerCoordinates(string value)
