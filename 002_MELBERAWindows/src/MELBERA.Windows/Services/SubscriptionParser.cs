@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Melbera.Windows.Services;
 
 /// <summary>
-/// A pure VLESS profile supported by the first Windows transport slice.
+/// A plain VLESS node over a transport that the Windows client supports.
 /// </summary>
 public sealed record VlessNode(
     string Id,
